@@ -3,10 +3,12 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using FLBBTest;
+using Microsoft.SPOT.Hardware;
 using Stubs;
 using Xunit;
 
@@ -89,5 +91,30 @@ public class OptodeTests
         Assert.Equal(new[] { "Set Passkey(1)", "set enable polled mode(yes)", "save", "reset", "get all", "", "Do Sample" }, Received(device, 7));
         Assert.Contains("Enable Polled Mode\tyes", records);
         Assert.InRange(records.IndexOf("Sending Optode Do Sample"), 0, records.Count - 2);
+    }
+
+    [Fact]
+    public void WaitForResponseReturnsOneOnTheAnswerThenRetriesFourTimesAndFailsWithoutOne()
+    {
+        OptodeDevice device = optode.Value;
+        Stopwatch waited = Stopwatch.StartNew();
+        int answer = Optode.waitForResponse(Optode.commands.getAll);
+        while (answer == 0 && waited.Elapsed.TotalSeconds < 10)
+        {
+            Thread.Sleep(10);
+            answer = Optode.waitForResponse(Optode.commands.getAll);
+        }
+        Assert.Equal(1, answer);
+        Assert.Equal(new[] { "get all" }, Received(device, 1));
+        Assert.Equal("#", RecordsUntil("#")[^1]);
+
+        // commands.none sends nothing: each call finds the 30 s timeout passed
+        FieldInfo startTime = typeof(Optode).GetField("wfrStartTime", BindingFlags.NonPublic | BindingFlags.Static);
+        for (int call = 1; call <= 8; call++)
+        {
+            startTime.SetValue(null, Utility.GetMachineTime() - TimeSpan.FromSeconds(31));
+            Assert.Equal(call < 8 ? 0 : -1, Optode.waitForResponse(Optode.commands.none));
+        }
+        Assert.Equal("Optode waitingForResponse expended all retries", RecordsUntil("Optode waitingForResponse")[^1]);
     }
 }

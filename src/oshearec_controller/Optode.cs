@@ -98,6 +98,7 @@ namespace FLBBTest
                 if (gotResponse)  //All is Good, GO
                 {
                     waitingForResponse = false;
+                    numRetries = 0;
                     return 1;
                 }
                 else if ((Utility.GetMachineTime() - wfrStartTime) > wfrTimeout)
@@ -291,6 +292,11 @@ namespace FLBBTest
                     }
                     else
                     {
+                        //Flag the expected response when waiting for one
+                        if (waitingForResponse && messageIndex == expectedResponseLength &&
+                            Encoding.UTF8.GetString(messageBytes, 0, messageIndex) == Encoding.UTF8.GetString(expectedResponse, 0, expectedResponseLength))
+                            gotResponse = true;
+
                         //Put this message out to the queue
                         Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
                         Array.Copy(messageBytes, qS.byteArray, System.Math.Max(0, messageIndex - 1));
