@@ -68,6 +68,7 @@ namespace FLBBTest
             head = 0;
             tail = 0;
             count = 0;
+            qS.byteArray = new byte[qRecordWidth];
 
             for (int i = 0; i < qDepth; i++)
                 queue[i].byteArray = new byte[qRecordWidth];
@@ -100,6 +101,10 @@ namespace FLBBTest
                 Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
                 Array.Copy(Encoding.UTF8.GetBytes(sbEnqueueErrorMsg.ToString()), qS.byteArray, sbEnqueueErrorMsg.Length);
                 qS.qRecordType = QRecordType.StructQueue;
+
+                //drop the oldest record to make room for the queue err message
+                tail = (tail + 1) % qDepth;
+                count--;
 
                 lock (StructQueueLock)  //put the queue err message in the queue
                     Program.sQueue.Enqueue(qS);
