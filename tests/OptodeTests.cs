@@ -117,4 +117,17 @@ public class OptodeTests
         }
         Assert.Equal("Optode waitingForResponse expended all retries", RecordsUntil("Optode waitingForResponse")[^1]);
     }
+
+    [Fact]
+    public void AnOverLongLineIsCountedAndQueuedAsAnErrorAndTheNextLineStillComesThrough()
+    {
+        OptodeDevice device = optode.Value;
+        FieldInfo errors = typeof(ErrorHandler).GetField("optodeEHErrors", BindingFlags.NonPublic | BindingFlags.Static);
+        int errorsBefore = (int)errors.GetValue(null);
+        device.Send(new string('x', 2100));
+        device.Send("short line");
+        List<string> records = RecordsUntil("short line");
+        Assert.Contains(records, r => r.StartsWith("Errorxxx"));
+        Assert.Equal(errorsBefore + 1, (int)errors.GetValue(null));
+    }
 }

@@ -317,13 +317,15 @@ namespace FLBBTest
 
                 Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
                 Array.Copy(errorHeader, qS.byteArray, errorHeader.Length);
-                Array.Copy(messageBytes, qS.byteArray, (int)(messageIndex - 1));
+                Array.Copy(messageBytes, 0, qS.byteArray, errorHeader.Length, System.Math.Min(messageIndex, qS.byteArray.Length - errorHeader.Length));
                 qS.timeStamp = DateTime.Now;
                 qS.state = Program.CPFState;
                 qS.qRecordType = StructQueue.QRecordType.Optode;
 
                 lock (optodeLock)
                     Program.sQueue.Enqueue(qS);
+
+                messageIndex = 0;  //start a new line after the report
             }
         }
     }
