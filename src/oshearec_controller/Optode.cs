@@ -168,7 +168,7 @@ namespace FLBBTest
             //Send carriage return
             Array.Clear(txBytes, 0, txBytes.Length);
             Array.Copy(Encoding.UTF8.GetBytes(wakeUpCmd.ToString()), txBytes, wakeUpCmd.Length);
-            optodePort.Write(txBytes, 0, (int)wakeUpCmd.Length);
+            optodePort.Write(txBytes, 0, wakeUpCmd.Length);
         }
 
         /// <summary>
@@ -192,7 +192,7 @@ namespace FLBBTest
 
             Array.Clear(txBytes, 0, txBytes.Length);
             Array.Copy(Encoding.UTF8.GetBytes(doSampleCmd.ToString()), txBytes, doSampleCmd.Length);
-            optodePort.Write(txBytes, 0, (int)doSampleCmd.Length);
+            optodePort.Write(txBytes, 0, doSampleCmd.Length);
         }
 
         /// <summary>
@@ -203,7 +203,7 @@ namespace FLBBTest
         {
             Array.Clear(txBytes, 0, txBytes.Length);
             Array.Copy(Encoding.UTF8.GetBytes(getAllCmd), txBytes, getAllCmd.Length);
-            optodePort.Write(txBytes, 0, (int)getAllCmd.Length);
+            optodePort.Write(txBytes, 0, getAllCmd.Length);
         }
 
         /// <summary>
@@ -216,7 +216,7 @@ namespace FLBBTest
 
             Array.Clear(txBytes, 0, txBytes.Length);
             Array.Copy(Encoding.UTF8.GetBytes(passkeyCmd), txBytes, passkeyCmd.Length);
-            optodePort.Write(txBytes, 0, (int)passkeyCmd.Length);
+            optodePort.Write(txBytes, 0, passkeyCmd.Length);
         }
 
         /// <summary>
@@ -229,7 +229,7 @@ namespace FLBBTest
 
             Array.Clear(txBytes, 0, txBytes.Length);
             Array.Copy(Encoding.UTF8.GetBytes(pollModeCmd), txBytes, pollModeCmd.Length);
-            optodePort.Write(txBytes, 0, (int)pollModeCmd.Length);
+            optodePort.Write(txBytes, 0, pollModeCmd.Length);
         }
 
         /// <summary>
@@ -242,7 +242,7 @@ namespace FLBBTest
 
             Array.Clear(txBytes, 0, txBytes.Length);
             Array.Copy(Encoding.UTF8.GetBytes(saveCmd), txBytes, saveCmd.Length);
-            optodePort.Write(txBytes, 0, (int)saveCmd.Length);
+            optodePort.Write(txBytes, 0, saveCmd.Length);
         }
 
         /// <summary>
@@ -255,7 +255,7 @@ namespace FLBBTest
 
             Array.Clear(txBytes, 0, txBytes.Length);
             Array.Copy(Encoding.UTF8.GetBytes(resetCmd), txBytes, resetCmd.Length);
-            optodePort.Write(txBytes, 0, (int)resetCmd.Length);
+            optodePort.Write(txBytes, 0, resetCmd.Length);
         }
 
 
@@ -275,14 +275,14 @@ namespace FLBBTest
             {
                 try
                 {
-                    optodePort.Read(portBytes, 0, (int)numPortBytes);
+                    optodePort.Read(portBytes, 0, numPortBytes);
                 }
                 catch
                 {
                     Debug.Print("Optode Port Read Exception");
                 }
                
-                for (int i = 0; i < (int)numPortBytes; i++)
+                for (int i = 0; i < numPortBytes; i++)
                 {
                     //Put all incoming characters (bytes) from the port into the message buffer
                     if (portBytes[i] != LF)
